@@ -30,10 +30,10 @@ internal sealed class PterodactylConnectionTest
         {
             _logger.LogWarning("Pterodactyl connection test of server {ServerId} failed ({Kind}).",
                 serverId, exception.Kind);
-            // Only an unauthorized or forbidden kind is reported as failed authentication; every
-            // other API failure kind is reported as a timeout. Exceptions of other types are not
+            // Only a rejected key (401) or a denied access (403) is reported as failed authentication;
+            // every other API failure kind is reported as a timeout. Exceptions of other types are not
             // caught here.
-            var forgotten = exception.Kind is PterodactylFailureKind.Unauthorized or PterodactylFailureKind.Forbidden;
+            var forgotten = exception.Kind is PterodactylFailureKind.CredentialsRejected or PterodactylFailureKind.AccessDenied;
             return PanelConnectionTestResult.Failed(
                 forgotten ? PanelConnectionOutcome.AuthenticationFailed : PanelConnectionOutcome.Timeout);
         }

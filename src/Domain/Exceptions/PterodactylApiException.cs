@@ -8,6 +8,12 @@ namespace Renrelia.Hostpanel.Plugins.Pterodactyl.Domain.Exceptions;
 internal sealed class PterodactylApiException(string message, PterodactylFailureKind kind = PterodactylFailureKind.NotFound, Exception? innerException = null)
     : Exception(message, innerException)
 {
+    /// <summary>The form the channel, reader and client raise: the call, why, and the status if one came.</summary>
+    public PterodactylApiException(string operation, PterodactylFailureKind kind, int? status, string message)
+        : this($"Pterodactyl {operation} failed: {message}" + (status is null ? "." : $" (HTTP {status})."), kind)
+    {
+    }
+
     /// <summary>
     /// Defaults to NotFound, so raisers of any other failure must pass their kind explicitly.
     /// </summary>

@@ -39,11 +39,3 @@ internal sealed record PterodactylErrorWire(
 internal sealed record PterodactylErrorMetaWire(
     [property: JsonPropertyName("source_field")] string? SourceField,
     [property: JsonPropertyName("rule")] string? Rule);
-
-/// <summary>
-/// Every field is nullable, so keys missing from the reply read as null.
-/// </summary>
-internal sealed record PterodactylEggWire(
-    [property: JsonPropertyName("docker_image")] string? DockerImage,
-    [property: JsonPropertyName("startup")] string? Startup,
-    [property: JsonPropertyName("relationships")] PterodactylEggRelationshipsWire? Relationships);
