@@ -78,6 +78,7 @@ public sealed class JobTests : PanelTest
         await Create(7, "small", "c1", "new@example.com");
 
         Assert.Equal(PanelActionResult.Done(), await Act("reinstall", "service=7 ref=1"));
+        Assert.Null((string?)(await Server(1))["status"]);
         Assert.Equal(PanelActionResult.NotFound(), await Act("reinstall", "service=7 ref=2"));
         Assert.Equal(PanelActionResult.NotFound(), await Act("reinstall", "service=7"));
     }

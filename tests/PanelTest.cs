@@ -1,11 +1,13 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Hostpanel.Example;
+using Hostpanel.Sdk.Plugins.Http;
 using Hostpanel.Sdk.Plugins.Provisioning;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using PterodactylPanel;
+using Renrelia.Hostpanel.Plugins.Pterodactyl.Application;
 using Xunit;
 
 namespace Renrelia.Hostpanel.Plugins.Pterodactyl.Tests;
@@ -37,12 +39,14 @@ public abstract class PanelTest : IAsyncLifetime
 
     /// <summary>Runs one job as the example does; options are words of the form name=value.</summary>
     protected async Task<T> Run<T>(string job, string options = "", Dictionary<string, string>? productOptions = null,
-        IConfiguration? settings = null)
+        IConfiguration? settings = null, IPanelTransport? transport = null)
     {
         settings ??= Configuration;
         var named = options.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(o => o.Split('=', 2))
             .ToDictionary(pair => pair[0], pair => pair[1]);
-        var provider = ExampleHost.CreateProvider(settings, NullLoggerFactory.Instance);
+        var provider = transport is null
+            ? ExampleHost.CreateProvider(settings, NullLoggerFactory.Instance)
+            : new PterodactylProvisioningProvider(settings, NullLogger<PterodactylProvisioningProvider>.Instance, transport);
         return (T)await ExampleHost.RunAsync(provider, job, ExampleHost.Connection(settings, named.GetValueOrDefault("key")),
             named, productOptions ?? new());
     }
