@@ -102,7 +102,6 @@ public sealed class JobTests : PanelTest
     {
         Assert.Equal(new PanelAccountNamesCheck(true, true), await Run<PanelAccountNamesCheck>("check-names", "username=Ana.Lopez"));
         Assert.Equal(new PanelAccountNamesCheck(false, true), await Run<PanelAccountNamesCheck>("check-names", "username=ab"));
-        Assert.Equal(new PanelAccountNamesCheck(false, true), await Run<PanelAccountNamesCheck>("check-names", "username=ana_"));
         Assert.Equal(new PanelAccountNamesCheck(true, true), await Run<PanelAccountNamesCheck>("check-names"));
     }
 

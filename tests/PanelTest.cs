@@ -26,15 +26,18 @@ public abstract class PanelTest : IAsyncLifetime
     {
         _panel = PterodactylPanelApp.Create(0);
         await _panel.StartAsync();
-        Configuration = Settings(new() { ["Server:Port"] = new Uri(_panel.Urls.First()).Port.ToString(CultureInfo.InvariantCulture) });
+        Configuration = Settings(new());
     }
 
     public async Task DisposeAsync() => await _panel.DisposeAsync();
 
-    /// <summary>The example's settings, with the given ones over them.</summary>
+    /// <summary>The example's settings on this test's panel port, with the given ones over them.</summary>
     protected IConfiguration Settings(Dictionary<string, string?> overrides) => new ConfigurationBuilder()
         .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "hostpanel.json"))
-        .AddInMemoryCollection(Configuration?.AsEnumerable().Where(s => s.Key == "Server:Port"))
+        .AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Server:Port"] = new Uri(_panel.Urls.First()).Port.ToString(CultureInfo.InvariantCulture),
+        })
         .AddInMemoryCollection(overrides).Build();
 
     /// <summary>Runs one job as the example does; options are words of the form name=value.</summary>
