@@ -28,6 +28,8 @@ public sealed class RuleTests : PanelTest
         var noCapacity = PanelCreateResult.Refused(PanelRefusalReason.NoCapacity);
         // Options that describe a plan badly are not replaced by the settings' plan.
         Assert.Equal(noCapacity, await Create(2, "small", "c1", "a1@example.com", productOptions: new() { ["memory"] = "lots" }));
+        Assert.Equal(noCapacity, await Create(2, "small", "c1", "a1@example.com",
+            productOptions: new(OptionPlan) { ["dockerImage"] = new string('a', PterodactylPlans.MaxTextLength + 1) }));
         // A server with a setting of its own never falls back to the global one.
         Assert.Equal(noCapacity, await Create(2, "starter", "c1", "a1@example.com"));
         var globalOnly = Settings(new() { ["Server:Settings:package_plans"] = null });

@@ -41,7 +41,7 @@ internal sealed record PterodactylNewServer(
 /// <summary>A client (application API) creation request. Its text form hides the e-mail,
 /// the names and the password.</summary>
 internal sealed record PterodactylNewUser(
-    string ExternalId,
+    string? ExternalId,
     string Email,
     string Username,
     string FirstName,

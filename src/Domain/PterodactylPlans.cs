@@ -222,7 +222,7 @@ internal sealed class PterodactylPlans
             return true;
         }
 
-        if (property.ValueKind != JsonValueKind.String || property.GetString() is not { } value || !PterodactylInputRules.IsSendable(value, 4096))
+        if (property.ValueKind != JsonValueKind.String || property.GetString() is not { } value || !PterodactylInputRules.IsSendable(value, name == "startup" ? PterodactylInputRules.MaxStartupLength : MaxTextLength))
         {
             return false;
         }
