@@ -33,9 +33,9 @@ internal sealed class PterodactylConnectionTest
             // Only a rejected key (401) or a denied access (403) is reported as failed authentication;
             // every other API failure kind is reported as a timeout. Exceptions of other types are not
             // caught here.
-            var forgotten = exception.Kind is PterodactylFailureKind.CredentialsRejected or PterodactylFailureKind.AccessDenied;
+            var keyRejected = exception.Kind is PterodactylFailureKind.CredentialsRejected or PterodactylFailureKind.AccessDenied;
             return PanelConnectionTestResult.Failed(
-                forgotten ? PanelConnectionOutcome.AuthenticationFailed : PanelConnectionOutcome.Timeout);
+                keyRejected ? PanelConnectionOutcome.AuthenticationFailed : PanelConnectionOutcome.Timeout);
         }
     }
 }
