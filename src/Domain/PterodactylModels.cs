@@ -59,10 +59,10 @@ internal sealed record PterodactylNewUser(
         // so the username is used.
         var parts = (name ?? string.Empty).Split(
             (char[]?)null, 2, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        var first = parts.Length > 0 && PterodactylInputRules.IsSendable(parts[0], 191)
+        var first = parts.Length > 0 && PterodactylInputRules.IsSendable(parts[0], PterodactylInputRules.MaxTextLength)
             ? parts[0] : username;
         // A one-word name such as "Ana" yields "Ana" for both FirstName and LastName.
-        var last = parts.Length > 1 && PterodactylInputRules.IsSendable(parts[1], 191)
+        var last = parts.Length > 1 && PterodactylInputRules.IsSendable(parts[1], PterodactylInputRules.MaxTextLength)
             ? parts[1] : first;
 
         return new PterodactylNewUser(

@@ -17,7 +17,7 @@ namespace Renrelia.Hostpanel.Plugins.Pterodactyl.Domain;
 internal sealed class PterodactylPlans
 {
     public const int DefaultIoWeight = 500;
-    public const int MaxTextLength = 191;
+    public const int MaxTextLength = PterodactylInputRules.MaxTextLength;
     public const string EnvironmentPrefix = "env.";
 
     private readonly IReadOnlyDictionary<string, PterodactylPlan> _plans;
