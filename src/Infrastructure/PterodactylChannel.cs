@@ -261,7 +261,7 @@ internal static class PterodactylReplyReader
         // first-seen order, and the list may be empty when no entry qualifies.
         return wire?.Errors is null
             ? throw Malformed(operation, reply)
-            : new Domain.PterodactylRejection((IReadOnlyList<string>)wire.Errors.Where(e => e.Code == ValidationCode && !string.IsNullOrEmpty(e.Meta?.SourceField)).Select(e => e.Meta?.SourceField ?? string.Empty).Distinct(StringComparer.Ordinal).ToList());
+            : new Domain.PterodactylRejection(wire.Errors.Where(e => e.Code == ValidationCode && !string.IsNullOrEmpty(e.Meta?.SourceField)).Select(e => e.Meta?.SourceField ?? string.Empty).Distinct(StringComparer.Ordinal).ToList());
     }
 
     private static Domain.PterodactylServer ToServer(string operation, PterodactylReply reply,
